@@ -93,9 +93,9 @@ namespace dorvaVik.Network
             Manager.Instance.Log(LogLevel.LL_DEBUG, "Disconnect");
             if (socket != null && socket.Connected)
             {
-                // Stopping reception first lets the pending receive finish before Close(timeout)
-                // lingers to flush the queued sends.
-                socket.Shutdown(SocketShutdown.Receive);
+                // Shutting down both ways first sends the peer the end of the stream (it sees
+                // OnDisconnect) and lets the pending receive finish before Close(timeout).
+                socket.Shutdown(SocketShutdown.Both);
                 socket.Close(timeout);
             }
             else if (socket != null)
