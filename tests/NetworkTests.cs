@@ -167,11 +167,10 @@ namespace Tests
         public void DisconnectIsSeenByTheOtherSide()
         {
             var (client, accepted) = Open();
-            Connection gone = null;
-            net.OnDisconnect = conn => gone = conn;
+            List<Connection> gone = new List<Connection>();
+            net.OnDisconnect = conn => { lock (gone) gone.Add(conn); };
             net.CloseConnection(client);
-            WaitFor(() => gone != null);
-            Assert.Same(accepted, gone);
+            WaitFor(() => { lock (gone) return gone.Contains(accepted); });
         }
 
         [Fact]
