@@ -59,7 +59,7 @@ namespace DownloadSceneHost
                 return 1;
             }
 
-            // Lines typed by the player; ok and cancel wait in the queue for a panel to answer.
+            // Lines typed by the player, one a frame; ok and cancel wait in the queue for a panel.
             ConcurrentQueue<string> input = new ConcurrentQueue<string>();
             bool inputEnded = false;
             new Thread(() =>
@@ -100,13 +100,12 @@ namespace DownloadSceneHost
                     }
                 }
                 string command;
-                while (input.TryPeek(out command) && (asking || (command != "ok" && command != "cancel")))
+                if (input.TryPeek(out command) && (asking || (command != "ok" && command != "cancel")))
                 {
                     input.TryDequeue(out command);
                     Click(scene, command);
-                    asking = scene.m_notifyPanel.activeSelf;
                 }
-                if (asking && inputEnded && input.IsEmpty)
+                else if (asking && inputEnded)
                 {
                     Console.WriteLine("no more input: cancel");
                     scene.NotifyPanelCancelButtonCallback();
