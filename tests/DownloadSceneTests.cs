@@ -301,6 +301,7 @@ namespace Tests
         public void ChannelSdkAnswersSetTheChannel()
         {
             ChannelSdk.channel = null;
+            Run(until: () => Said("获取渠道配置"));
             RunFor(5);
             Assert.Equal(string.Empty, DownLoadSceneManager.m_GameChannelID);
             Assert.StartsWith("获取渠道配置", scene.m_TextNotifyLabel.text);

@@ -164,13 +164,19 @@ namespace Tests
         }
 
         [Fact]
-        public void DisconnectIsSeenByTheOtherSide()
+        public void ClosingIsSeenAsADisconnectNotAnError()
         {
             var (client, accepted) = Open();
             List<Connection> gone = new List<Connection>();
+            List<object> errors = new List<object>();
             net.OnDisconnect = conn => { lock (gone) gone.Add(conn); };
+            net.OnConnectionError = (conn, e) => { lock (errors) errors.Add(e); };
+            net.OnServerError = (s, e) => { lock (errors) errors.Add(e); };
             net.CloseConnection(client);
             WaitFor(() => { lock (gone) return gone.Contains(accepted); });
+            server.Close();
+            Thread.Sleep(200);
+            Assert.Empty(errors);
         }
 
         [Fact]

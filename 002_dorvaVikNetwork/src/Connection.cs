@@ -437,7 +437,7 @@ namespace dorvaVik.Network
                     Manager.Instance.Log(LogLevel.LL_WARNING, "size out buff");
                 }
             }
-            catch (ObjectDisposedException)
+            catch (Exception e) when (e is ObjectDisposedException || (e is SocketException && ((SocketException)e).SocketErrorCode == SocketError.OperationAborted))
             {
                 Manager.Instance.Log(LogLevel.LL_MESSAGE, "connection closed");
             }
@@ -537,7 +537,7 @@ namespace dorvaVik.Network
                     "connection OnReceiveBody need read header size " + lefeRecvingBytes + " name " + strPackName);
 
             }
-            catch (ObjectDisposedException)
+            catch (Exception e) when (e is ObjectDisposedException || (e is SocketException && ((SocketException)e).SocketErrorCode == SocketError.OperationAborted))
             {
                 Manager.Instance.Log(LogLevel.LL_MESSAGE, "connection OnReceiveBody closed");
             }

@@ -62,8 +62,8 @@ namespace dorvaVik.Network
         {
             if (_serverSocket != null)
             {
-                // Closing makes a pending accept complete with ObjectDisposedException, which
-                // OnAccept treats as normal shutdown.
+                // Closing makes a pending accept complete with ObjectDisposedException or an
+                // OperationAborted SocketException, which OnAccept treats as normal shutdown.
                 _serverSocket.Close();
             }
         }
@@ -92,7 +92,7 @@ namespace dorvaVik.Network
                 // 等待新客户端尝试连接
                 _serverSocket.BeginAccept(new AsyncCallback(OnAccept), this);
             }
-            catch (ObjectDisposedException)
+            catch (Exception e) when (e is ObjectDisposedException || (e is SocketException && ((SocketException)e).SocketErrorCode == SocketError.OperationAborted))
             {
                 Manager.Instance.Log(LogLevel.LL_MESSAGE, "server [" + this + "] closed");
             }
