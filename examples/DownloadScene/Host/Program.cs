@@ -130,21 +130,21 @@ namespace DownloadSceneHost
             {
                 scene.OnCheckReCopyAndUpdateAllABClicked();
             }
-            else if (command == "chat" || command == "single")
+            else if (command == "chat")
             {
-                if (command == "chat")
-                {
-                    scene.OnChatListTriangleClicked();
-                }
-                else
-                {
-                    scene.OnSingleTriangleClicked();
-                }
-                Console.WriteLine("chat list shown: " + scene.m_ChatList.gameObject.activeSelf + ", single notify shown: " + scene.m_NotifySingle.gameObject.activeSelf);
+                scene.OnChatListTriangleClicked();
+            }
+            else if (command == "single")
+            {
+                scene.OnSingleTriangleClicked();
             }
             else if (command.Length > 0)
             {
                 Console.WriteLine("commands: ok, cancel, recopy, chat, single");
+            }
+            if (command == "chat" || command == "single")
+            {
+                Console.WriteLine("chat list shown: " + scene.m_ChatList.gameObject.activeSelf + ", single notify shown: " + scene.m_NotifySingle.gameObject.activeSelf);
             }
         }
     }
