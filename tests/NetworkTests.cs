@@ -94,10 +94,12 @@ namespace Tests
             Assert.True(done());
         }
 
+        private int port;
+
         // Opens a server and a client connected to it; returns the client and the server's side.
         private (Connection client, Connection accepted) Open(bool accept = true, TypeModel model = null)
         {
-            int port = FreePort();
+            port = FreePort();
             Connection accepted = null;
             bool connected = false;
             net.OnNewConnection = conn =>
@@ -177,6 +179,47 @@ namespace Tests
             server.Close();
             Thread.Sleep(200);
             Assert.Empty(errors);
+        }
+
+        [Fact]
+        public void ReconnectingTheSameConnectionReceivesAgain()
+        {
+            var (client, accepted) = Open();
+            var got = Collect();
+            bool gone = false;
+            net.OnDisconnect = conn => gone |= conn == accepted;
+            client.Disconnect(0);
+            WaitFor(() => gone);
+            Connection again = null;
+            net.OnNewConnection = conn => { opened.Add(conn); again = conn; return true; };
+            client.Connect("127.0.0.1", port, 5000, 5000);
+            WaitFor(() => again != null);
+            again.Send(new Ping { Number = 7 });
+            WaitFor(() => { net.Update(); return got.Count == 1; });
+        }
+
+        [Fact]
+        public void EverySendAfterAResetReportsItsFailure()
+        {
+            port = FreePort();
+            Connection accepted = null;
+            bool ended = false;
+            List<Exception> errors = new List<Exception>();
+            net.OnNewConnection = conn => { opened.Add(conn); accepted = conn; return true; };
+            net.OnDisconnect = conn => ended = true;
+            net.OnConnectionError = (conn, e) => { lock (errors) { ended = true; errors.Add(e); } };
+            server = net.OpenServer("127.0.0.1", port);
+            using (TcpClient peer = new TcpClient("127.0.0.1", port))
+            {
+                WaitFor(() => accepted != null);
+                peer.Client.LingerState = new LingerOption(true, 0);
+            }
+            WaitFor(() => ended);
+            int before;
+            lock (errors) before = errors.Count;
+            accepted.Send(new Ping { Number = 1 });
+            accepted.Send(new Ping { Number = 2 });
+            WaitFor(() => { lock (errors) return errors.Count == before + 2; });
         }
 
         [Fact]
@@ -306,6 +349,8 @@ namespace Tests
                 Assert.InRange(c.fgen(), 0.0, 1.0);
             }
             Assert.Equal(4, seen.Count);
+            Assert.Equal(5u, a.rgen(5, 5));
+            Assert.Equal(5u, c.rgen(5, 5));
         }
     }
 }

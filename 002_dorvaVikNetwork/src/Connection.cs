@@ -108,7 +108,7 @@ namespace dorvaVik.Network
         // This method return immediately, and the result notify by OnConnected or OnConnectionError in net manager
         public bool Connect(string address, int port, int receiveTimeout, int sendTimeout)
         {
-            // An existing socket that is not connected is replaced below without being closed.
+            // An existing socket that is not connected is closed before it is replaced below.
             if (socket != null)
             {
                 Manager.Instance.Log(LogLevel.LL_ERROR, "socket not null ");
@@ -123,6 +123,10 @@ namespace dorvaVik.Network
             {
                 return true;
             }
+            if (socket != null)
+            {
+                socket.Close();
+            }
             IPAddress addr = Manager.Instance.GetIpAddressV4(address);
             if (addr == null)
             {
@@ -135,6 +139,8 @@ namespace dorvaVik.Network
             {
                 IPEndPoint ipe = new IPEndPoint(addr, port);
                 socket = new Socket(addr.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+                // A new socket needs its own receive loop, so Start must not see the old buffer.
+                receiveBuffer = null;
                 socket.ReceiveTimeout = receiveTimeout;
                 socket.SendTimeout = sendTimeout;
                 // Completion is reported asynchronously through OnConnected, so returning true
@@ -160,8 +166,9 @@ namespace dorvaVik.Network
             // only can call start once
             if (socket == null || !socket.Connected)
                 return false;
-            // A non-null receiveBuffer means the receive loop is already running, so a second call
-            // must not start another concurrent reader.
+            // A non-null receiveBuffer means the receive loop is already running on this socket
+            // (Connect clears it for a new socket), so a second call must not start another
+            // concurrent reader.
             if (receiveBuffer != null)
                 return true;
 
@@ -292,6 +299,8 @@ namespace dorvaVik.Network
                     }
                     catch (Exception e)
                     {
+                        // Nothing is being sent now, so the next Send must not wait in the queue.
+                        leftSendingBytes = 0;
                         if (Manager.Instance.OnConnectionError != null)
                             Manager.Instance.OnConnectionError(this, e);
                         else
@@ -424,9 +433,12 @@ namespace dorvaVik.Network
                 {
                     Manager.Instance.Log(LogLevel.LL_WARNING, "BeginReceive OnReceiveBody buff null");
                 }
-                catch (System.Net.Sockets.SocketException)
+                catch (System.Net.Sockets.SocketException e)
                 {
-                    Manager.Instance.Log(LogLevel.LL_WARNING, "socket error");
+                    if (Manager.Instance.OnConnectionError != null)
+                        Manager.Instance.OnConnectionError(this, e);
+                    else
+                        Manager.Instance.Log(LogLevel.LL_WARNING, "socket error");
                 }
                 catch (ObjectDisposedException)
                 {
@@ -612,6 +624,7 @@ namespace dorvaVik.Network
                 }
                 catch (Exception e)
                 {
+                    leftSendingBytes = 0;
                     if (Manager.Instance.OnConnectionError != null)
                         Manager.Instance.OnConnectionError(this, e);
                     else

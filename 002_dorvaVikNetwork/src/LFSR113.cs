@@ -55,6 +55,16 @@ namespace dorvaVik.Network
             // The range is inclusive and needs maxN >= minN. For 0..9, worknum is 9 and tempvalue
             // is 4294967295 / 10 = 429496729.
             UInt32 worknum = maxN - minN;
+            // A range of one value, or the full 32-bit range, leaves nothing to scale: the divisor
+            // below would wrap to 0.
+            if (worknum == 0)
+            {
+                return minN;
+            }
+            if (worknum == UInt32.MaxValue)
+            {
+                return gen();
+            }
             UInt32 temp = UInt32.MaxValue; //value to normalize
             UInt32 tempvalue = temp / (worknum + 1);
             //modulo is not uniformly distributed

@@ -285,8 +285,8 @@ namespace dorvaVik.Network
                     }
                     else
                     {
-                        // An existing file is opened for writing from its start.
-                        fs = File.OpenWrite(logPath);
+                        // An existing file is kept; new lines go after its end.
+                        fs = File.Open(logPath, FileMode.Append);
                     }
                     _logWriter = new StreamWriter(fs);
                 }
@@ -314,11 +314,12 @@ namespace dorvaVik.Network
                 IPHostEntry entry = Dns.GetHostEntry(address);
                 if (entry.AddressList.Length > 0)
                 {
-                    // The first DNS entry is returned whatever its family. Null is returned after
-                    // a failure has been logged.
+                    // The first IPv4 entry is returned. Null is returned when there is none, or
+                    // after a failure has been logged.
                     foreach (IPAddress addr in entry.AddressList)
                     {
-                        return addr;
+                        if (addr.AddressFamily == AddressFamily.InterNetwork)
+                            return addr;
                     }
                 }
                 else

@@ -42,6 +42,10 @@ namespace dorvaVik.Network
             }
             catch (Exception e)
             {
+                if (_serverSocket != null)
+                {
+                    _serverSocket.Close();
+                }
                 // When OnServerError is set it replaces the log entry. Start still returns false.
                 if (Manager.Instance.OnServerError != null)
                 {
