@@ -221,6 +221,8 @@ namespace Tests
         [InlineData("channel", "渠道 other 没有配置，请检查配置")]
         [InlineData("server", "渠道配置有误，请检查网络连接")]
         [InlineData("version", "下载失败，请检查网络连接")]
+        [InlineData("bundle", "下载失败，请检查网络连接")]
+        [InlineData("dictionary", "下载失败，请检查网络连接")]
         public void ErrorsAreReported(string failing, string notify)
         {
             if (failing == "channel")
@@ -233,16 +235,18 @@ namespace Tests
             }
             else
             {
-                File.Delete(ServerBundles + "/asset_bundle_version.txt");
+                File.Delete(ServerBundles + (failing == "version" ? "/asset_bundle_version.txt" : failing == "bundle" ? "/ui.unity3d" : "/dictionary_file.txt"));
             }
             Run(until: () => Said(notify));
-            if (failing != "version")
-            {
-                // the flow stops there, with the message on the label
-                RunFor(5);
-                Assert.StartsWith(notify, scene.m_TextNotifyLabel.text);
-            }
+            // the flow stops there, with the message on the label
+            RunFor(5);
+            Assert.StartsWith(notify, scene.m_TextNotifyLabel.text);
             Assert.Null(Application.loadedLevelName);
+            if (failing == "bundle")
+            {
+                // the next start downloads it again
+                Assert.Contains("version=1", Local("alriza/asset_bundle_version.txt"));
+            }
         }
 
         [Fact]
@@ -287,6 +291,19 @@ namespace Tests
         }
 
         [Fact]
+        public void ReCopyDuringTheFirstCopyWaitsForIt()
+        {
+            Run(until: () => Said("初始化 (不消耗流量)"));
+            scene.OnCheckReCopyAndUpdateAllABClicked();
+            Run();
+            Assert.Equal("Init", Application.loadedLevelName);
+            List<string> lines = scene.m_TextList.lines.ToList();
+            Assert.True(lines.FindIndex(l => l.StartsWith("加载资源列表文件")) < lines.FindLastIndex(l => l.StartsWith("初始化 (不消耗流量)")));
+            Assert.Equal("v2", Unzipped(LocalBundles + "/ui.unity3d", "ui"));
+            Assert.Equal(File.ReadAllText(ServerBundles + "/asset_bundle_version.txt"), Local("alriza/asset_bundle_version.txt"));
+        }
+
+        [Fact]
         public void ChatListTrianglesSwapTheWidgets()
         {
             scene.OnSingleTriangleClicked();
@@ -304,7 +321,7 @@ namespace Tests
             Run(until: () => Said("获取渠道配置"));
             RunFor(5);
             Assert.Equal(string.Empty, DownLoadSceneManager.m_GameChannelID);
-            Assert.StartsWith("获取渠道配置", scene.m_TextNotifyLabel.text);
+            Assert.StartsWith("SDK 初始化失败", scene.m_TextNotifyLabel.text);
 
             GameObject.Find("DownLoadSceneManager").SendMessage("JCC_SdkInitSucceed", "sdk | test | device | 1234");
             Assert.Equal("sdk", DownLoadSceneManager.m_GameSDKChannelID);

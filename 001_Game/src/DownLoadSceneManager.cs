@@ -69,6 +69,8 @@ namespace Game {
 
         private bool m_DownloadedAssetBundle = false;
 
+        private bool m_UpdatingGameResources = false;
+
         private static bool m_CheckingReCopyAndUpdateAllAssetBundle = false;
 
         private static bool m_NeedReCopyAndUpdateAllAssetBundle = false;
@@ -112,6 +114,9 @@ namespace Game {
             NotifyGameOperationMode();
 
             yield return StartCoroutine(UpdateGameResources());
+            if (m_Error) {
+                yield break;
+            }
 
             yield return new WaitForSeconds(2);
 
@@ -424,6 +429,7 @@ namespace Game {
 
 			if (!string.IsNullOrEmpty(www_manifest.error)) {
 				Debug.LogError ("download manifest from " + manifestUrl + " error " + www_manifest.error);
+                m_Error = true;
                 www_manifest.Dispose();
                 www_manifest = null;
                 yield break;
@@ -449,6 +455,7 @@ namespace Game {
                 AssetFiles.SaveFileToLocalDisk(assetBundlePath, assetBundleName, www_assetBundle.bytes, compress);
             } else {
                 Debug.LogError("DownLoadAssetBundleSync " + assetBundleName + " Failed ! Error : " + www_assetBundle.error);
+                m_Error = true;
             }
 
             www_assetBundle.Dispose ();
@@ -590,6 +597,7 @@ namespace Game {
             } else {
                 Debug.LogError("CopyFileFromStreamingAssetsFolder Failed ! dest_path " + dest_path + " src_file " + src_file);
             }
+            www_ab.Dispose();
         }
 
         private string[] GetAllAssetBundleNamesInVersionFile(string version_file_content, out bool isCompressed) {
@@ -857,9 +865,17 @@ namespace Game {
         }
 
         private IEnumerator ReCopyAndUpdateAllAssetBundle() {
+            //等正在进行的资源更新结束，再删除它写入的文件夹
+            while (m_UpdatingGameResources) {
+                yield return null;
+            }
+            m_Error = false;
             CleanUpAllAssetBundle();
 
             yield return StartCoroutine(UpdateGameResources());
+            if (m_Error) {
+                yield break;
+            }
 
             Notify("完成");
             m_Progress.fillAmount = 1;
@@ -900,7 +916,7 @@ namespace Game {
                 yield return StartCoroutine(DownloadDictonaryFile());
                 if (m_Error) {
                     Notify("下载失败，请检查网络连接");
-                    Debug.LogWarning("error while get dictonary file " + www_dic_file.error);
+                    Debug.LogWarning("error while get dictonary file");
                 } else {
                     AssetFiles.SaveDictionaryFile(www_dic_file);
                 }
@@ -991,6 +1007,11 @@ namespace Game {
         }
 
         private IEnumerator UpdateGameResources() {
+            //同一时间只进行一次资源更新
+            while (m_UpdatingGameResources) {
+                yield return null;
+            }
+            m_UpdatingGameResources = true;
             StartCoroutine(HandleDot());
             
             yield return StartCoroutine (CopyCompressedABToPersistentDataPath());
@@ -1000,6 +1021,10 @@ namespace Game {
                 Notify("跳过资源更新");
             } else {
                 yield return StartCoroutine(UpdateABRelevant());
+            }
+            m_UpdatingGameResources = false;
+            if (m_Error) {
+                yield break;
             }
 
             yield return StartCoroutine(LoadDllAssembly());
@@ -1016,14 +1041,23 @@ namespace Game {
             }
 
             yield return StartCoroutine(CheckABUpdate());
+            if (m_Error) {
+                yield break;
+            }
 
             yield return StartCoroutine(DownLoadDllConfigFile());
+            if (m_Error) {
+                yield break;
+            }
 
             if (m_DownloadedAssetBundle) {
                 Notify("保存版本信息文件和资源列表文件");
                 AssetFiles.SaveVersionFile(www_AssetBundleVersionFile.bytes);
 
                 yield return StartCoroutine(DownloadAndSaveABDictionaryFile());
+                if (m_Error) {
+                    yield break;
+                }
             }
             
             Notify("加载资源列表文件");
@@ -1036,7 +1070,7 @@ namespace Game {
             yield return StartCoroutine(DownloadDictonaryFile());
             if (m_Error) {
                 Notify("下载失败，请检查网络连接");
-                Debug.LogWarning("error while get dictonary file " + www_dic_file.error);
+                Debug.LogWarning("error while get dictonary file");
             } else {
                 AssetFiles.SaveDictionaryFile(www_dic_file);
             }
@@ -1124,6 +1158,10 @@ namespace Game {
 
             Notify("开始下载资源");
             yield return StartCoroutine (DownLoadAssetBundleSync(listToDownload, compress));
+            if (m_Error) {
+                Notify("下载失败，请检查网络连接");
+                yield break;
+            }
 
             if (listToDownload.Contains("logic_script_dll.unity3d")) {
                 b_UpdateScript = true;
@@ -1384,6 +1422,7 @@ namespace Game {
         
         public void JCC_SdkInitFailed(string initStr) {
             Debug.LogError ("SDK Init Failed !");
+            Notify("SDK 初始化失败");
         }
     }
 }
