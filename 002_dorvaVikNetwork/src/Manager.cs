@@ -319,7 +319,9 @@ namespace dorvaVik.Network
                     foreach (IPAddress addr in entry.AddressList)
                     {
                         if (addr.AddressFamily == AddressFamily.InterNetwork)
+                        {
                             return addr;
+                        }
                     }
                 }
                 else
