@@ -27,10 +27,10 @@ namespace dorvaVik.Network
     {
         private readonly object locker = new System.Object();
         /// <summary>
-        /// ReceivelLocker is never taken in this class; the receive state is used by only one
+        /// receiveLocker is never taken in this class; the receive state is used by only one
         /// callback chain at a time.
         /// </summary>
-        private readonly object ReceivelLocker = new System.Object();
+        private readonly object receiveLocker = new System.Object();
         internal static int PacketHeaderSize = 2;
         /// <summary>
         /// Both buffers are sized from this value; sendBuffer also gets PacketHeaderSize extra
@@ -56,9 +56,9 @@ namespace dorvaVik.Network
         // messages waiting to be sent
         private Queue sendQueue;
         // size of left bytes for receiving
-        private int lefeRecvingBytes = 0;
+        private int leftReceivingBytes = 0;
         // size of total bytes for receiving
-        private int totalRecvingBytes = 0;
+        private int totalReceivingBytes = 0;
         // size of left bytes for sending
         private int leftSendingBytes = 0;
         // size of total byte for sending
@@ -66,7 +66,6 @@ namespace dorvaVik.Network
 
         // serializer for messages
         private TypeModel serializer;
-        IAsyncResult ret;
 
         public Connection()
         {
@@ -177,11 +176,11 @@ namespace dorvaVik.Network
             {
                 // Every packet begins by reading exactly the 2-byte length header into the start
                 // of receiveBuffer.
-                totalRecvingBytes = lefeRecvingBytes = Connection.PacketHeaderSize;
-                socket.BeginReceive(receiveBuffer, 0, lefeRecvingBytes, SocketFlags.None,
+                totalReceivingBytes = leftReceivingBytes = Connection.PacketHeaderSize;
+                socket.BeginReceive(receiveBuffer, 0, leftReceivingBytes, SocketFlags.None,
                     new AsyncCallback(OnReceiveHeader), this);
                 Manager.Instance.Log(LogLevel.LL_DEBUG,
-                    "connection need read header size " + lefeRecvingBytes);
+                    "connection need read header size " + leftReceivingBytes);
             }
             catch (Exception e)
             {
@@ -249,13 +248,13 @@ namespace dorvaVik.Network
                 // The stream is a fixed window of sendBuffer that starts just after the name, so
                 // the body is serialized in place. A body larger than the window makes the write
                 // throw instead of growing the buffer.
-                using(MemoryStream SData = new MemoryStream(sendBuffer, (PacketHeaderSize+1+nameLen), PacketBodySize-1-nameLen))
+                using(MemoryStream bodyStream = new MemoryStream(sendBuffer, (PacketHeaderSize+1+nameLen), PacketBodySize-1-nameLen))
                 {
-                    serializer.Serialize(SData, message);
+                    serializer.Serialize(bodyStream, message);
                     // The length field counts the name-length byte, the name bytes and the
                     // serialized body, but not the 2-byte length itself. Example: a 10-byte name
                     // and a 40-byte body give 1 + 10 + 40 = 51.
-                    bodySize = (ushort)((1+nameLen+SData.Position));
+                    bodySize = (ushort)((1+nameLen+bodyStream.Position));
                     
                 }
                 
@@ -287,12 +286,11 @@ namespace dorvaVik.Network
                         {
                             Manager.Instance.Log(LogLevel.LL_ERROR, "Failed to _Send Callback OnSendMessage server." + errorCode);
                         }
-                        System.Threading.WaitHandle wh = result.AsyncWaitHandle;
                         // Blocks the calling thread for up to 5000 ms until the send completes, so
                         // Send is effectively synchronous while the lock is held; a timeout is
                         // only logged and the send stays in progress.
-                        bool bIsSuccess = wh.WaitOne(5000, true);
-                        if (!bIsSuccess)
+                        bool isSuccess = result.AsyncWaitHandle.WaitOne(5000, true);
+                        if (!isSuccess)
                         {
                             Manager.Instance.Log(LogLevel.LL_ERROR, "Failed to _Send Callback OnSendMessage server.");
                         }
@@ -367,24 +365,24 @@ namespace dorvaVik.Network
                             "] disconnect from " + socket.RemoteEndPoint);
                     return;
                 }
-                lefeRecvingBytes -= receivedBytes;
-                Manager.Instance.Log(LogLevel.LL_DEBUG,"connection OnReceiveHeader read header size " + receivedBytes + " lefeRecvingBytes "
-                                    + lefeRecvingBytes);
-                if (lefeRecvingBytes > 0)
+                leftReceivingBytes -= receivedBytes;
+                Manager.Instance.Log(LogLevel.LL_DEBUG,"connection OnReceiveHeader read header size " + receivedBytes + " leftReceivingBytes "
+                                    + leftReceivingBytes);
+                if (leftReceivingBytes > 0)
                 {
                     // A short read continues at the next free offset, for example
-                    // totalRecvingBytes 2 minus lefeRecvingBytes 1 gives offset 1.
-                    socket.BeginReceive(receiveBuffer, totalRecvingBytes - lefeRecvingBytes, lefeRecvingBytes, SocketFlags.None,
+                    // totalReceivingBytes 2 minus leftReceivingBytes 1 gives offset 1.
+                    socket.BeginReceive(receiveBuffer, totalReceivingBytes - leftReceivingBytes, leftReceivingBytes, SocketFlags.None,
                         new AsyncCallback(OnReceiveHeader), this);
                     Manager.Instance.Log(LogLevel.LL_DEBUG,
-                        "connection OnReceiveHeader need read header size " + lefeRecvingBytes);
+                        "connection OnReceiveHeader need read header size " + leftReceivingBytes);
                     return;
                 }
-                if (lefeRecvingBytes < 0)
+                if (leftReceivingBytes < 0)
                 {
                     Manager.Instance.Log(LogLevel.LL_ERROR,
                         "connection OnReceiveHeader read left header byte more then need " +
-                        lefeRecvingBytes);
+                        leftReceivingBytes);
                     if (Manager.Instance.OnConnectionError != null)
                         Manager.Instance.OnConnectionError(this, null);
                     return;
@@ -413,12 +411,12 @@ namespace dorvaVik.Network
 
                 // The body overwrites the header bytes at offset 0, so after this point
                 // receiveBuffer[0] holds the name-length byte.
-                totalRecvingBytes = lefeRecvingBytes = bodyLength;
+                totalReceivingBytes = leftReceivingBytes = bodyLength;
 
                 try
                 {
-                    Manager.Instance.Log(LogLevel.LL_DEBUG, "connection OnReceiveHeader call OnReceiveBody  need read body size " + lefeRecvingBytes + " buffsize " + receiveBuffer.Length);
-                    IAsyncResult result = socket.BeginReceive(receiveBuffer, 0, lefeRecvingBytes, SocketFlags.None,
+                    Manager.Instance.Log(LogLevel.LL_DEBUG, "connection OnReceiveHeader call OnReceiveBody  need read body size " + leftReceivingBytes + " buffsize " + receiveBuffer.Length);
+                    IAsyncResult result = socket.BeginReceive(receiveBuffer, 0, leftReceivingBytes, SocketFlags.None,
                         new AsyncCallback(OnReceiveBody), this);
                     // This waits on a receive whose completion callback also runs on a pool
                     // thread, so the header callback holds its thread for up to 5000 ms; on
@@ -483,26 +481,26 @@ namespace dorvaVik.Network
 
                 Manager.Instance.Log(LogLevel.LL_DEBUG,"connection OnReceiveBody read body size " +receivedBytes);
 
-                lefeRecvingBytes -= receivedBytes;
+                leftReceivingBytes -= receivedBytes;
                 // continue read and check size
-                if (lefeRecvingBytes > 0)
+                if (leftReceivingBytes > 0)
                 {
                     Manager.Instance.Log(LogLevel.LL_DEBUG,
-                        "connection OnReceiveBody need read body size " + lefeRecvingBytes);
-                    IAsyncResult result = socket.BeginReceive(receiveBuffer, totalRecvingBytes - lefeRecvingBytes, lefeRecvingBytes, SocketFlags.None,
+                        "connection OnReceiveBody need read body size " + leftReceivingBytes);
+                    IAsyncResult result = socket.BeginReceive(receiveBuffer, totalReceivingBytes - leftReceivingBytes, leftReceivingBytes, SocketFlags.None,
                         new AsyncCallback(OnReceiveBody), this);
-                    bool IsSuccess = result.AsyncWaitHandle.WaitOne(5000, true);
-                    if (!IsSuccess)
+                    bool isSuccess = result.AsyncWaitHandle.WaitOne(5000, true);
+                    if (!isSuccess)
                     {
                         Manager.Instance.Log(LogLevel.LL_ERROR, "Failed to OnReceiveBody Callback OnReceiveBody server.");
                     }
                     return;
                 }
-                if (lefeRecvingBytes < 0)
+                if (leftReceivingBytes < 0)
                 {
                     Manager.Instance.Log(LogLevel.LL_ERROR,
                         "connection OnReceiveBody  read left body byte more then need " +
-                        lefeRecvingBytes);
+                        leftReceivingBytes);
                     if (Manager.Instance.OnConnectionError != null)
                         Manager.Instance.OnConnectionError(this, null);
                     return;
@@ -527,7 +525,7 @@ namespace dorvaVik.Network
                     {
                         Object message = null;
                         // deserialize packet
-                        using (MemoryStream ms = new MemoryStream(receiveBuffer, 1 + nSize, (int)(totalRecvingBytes - nSize - 1)))
+                        using (MemoryStream ms = new MemoryStream(receiveBuffer, 1 + nSize, totalReceivingBytes - nSize - 1))
                         {
                             // A fresh instance is passed to Deserialize so the fields are merged
                             // into a new object; messageType therefore needs a public
@@ -542,11 +540,11 @@ namespace dorvaVik.Network
 
                 // Re-arming the 2-byte header read only after a message has been handed on keeps
                 // the packets in strict order; this one receive loop is the only reader.
-                totalRecvingBytes = lefeRecvingBytes = Connection.PacketHeaderSize;
-                socket.BeginReceive(receiveBuffer, 0, lefeRecvingBytes, SocketFlags.None,
+                totalReceivingBytes = leftReceivingBytes = Connection.PacketHeaderSize;
+                socket.BeginReceive(receiveBuffer, 0, leftReceivingBytes, SocketFlags.None,
                         new AsyncCallback(OnReceiveHeader), this);
                 Manager.Instance.Log(LogLevel.LL_DEBUG,
-                    "connection OnReceiveBody need read header size " + lefeRecvingBytes + " name " + strPackName);
+                    "connection OnReceiveBody need read header size " + leftReceivingBytes + " name " + strPackName);
 
             }
             catch (Exception e) when (e is ObjectDisposedException || (e is SocketException && ((SocketException)e).SocketErrorCode == SocketError.OperationAborted))

@@ -164,11 +164,11 @@ namespace dorvaVik.Network
         // 获得消息
         public void AddMessage(Connection conn, object msg)
         {
-            var MessageData = new MessageData {connection = conn, message = msg};
+            var messageData = new MessageData {connection = conn, message = msg};
 
             // The queue is a synchronized wrapper, so this may run on a different thread from
             // Update.
-            _messages.Enqueue(MessageData);
+            _messages.Enqueue(messageData);
         }
 
         // 执行消息
@@ -182,9 +182,9 @@ namespace dorvaVik.Network
             }
             while (_messages.Count > 0)
             {
-                MessageData MessageData = (MessageData)_messages.Dequeue();
+                MessageData messageData = (MessageData)_messages.Dequeue();
                 // A null entry ends this Update early. Later messages wait for the next call.
-                if (MessageData == null)
+                if (messageData == null)
                 {
                     return;
                 }
@@ -192,7 +192,7 @@ namespace dorvaVik.Network
                 if (MessageFilter != null)
                 {
                     // A true result consumes the message, and no handler sees it.
-                    if (MessageFilter(MessageData.connection, MessageData.message))
+                    if (MessageFilter(messageData.connection, messageData.message))
                     {
                         if (maxMessageCount > 0)
                         {
@@ -204,7 +204,7 @@ namespace dorvaVik.Network
                 }
                 // Dispatch uses the exact runtime type, so a handler registered for a base type or
                 // interface is not called. Messages with no handler are logged and dropped.
-                Type msgType = MessageData.message.GetType();
+                Type msgType = messageData.message.GetType();
                 Log(LogLevel.LL_INFO, "[R]<====Got Message[" + msgType + "]");
                 if (_handlers.Contains(msgType))
                 {
@@ -213,11 +213,11 @@ namespace dorvaVik.Network
                     { 
                         // An exception is caught so the loop keeps going. A handler later in the
                         // same multicast chain does not run for this message.
-                        listHandler.DynamicInvoke(MessageData.connection, MessageData.message);
+                        listHandler.DynamicInvoke(messageData.connection, messageData.message);
                     }
                     catch (Exception e)
                     {
-                        Log(LogLevel.LL_WARNING, "message handler exception, message [" + MessageData.message + "]\n" + e);
+                        Log(LogLevel.LL_WARNING, "message handler exception, message [" + messageData.message + "]\n" + e);
                     }
                 }
 

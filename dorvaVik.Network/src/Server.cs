@@ -21,18 +21,18 @@ namespace dorvaVik.Network
         public bool Start(string address, int port)
         {
             // Resolution failure is logged and reported as false, with no socket created.
-            IPAddress _addr = Manager.Instance.GetIpAddressV4(address);
-            if (_addr == null)
+            IPAddress addr = Manager.Instance.GetIpAddressV4(address);
+            if (addr == null)
             {
                 Manager.Instance.Log(LogLevel.LL_ERROR, "address " + address + " is not a vaild address");
                 return false;
             }
 
-            Manager.Instance.Log(LogLevel.LL_MESSAGE, "start server at [" + _addr + ":" + port + "]");
+            Manager.Instance.Log(LogLevel.LL_MESSAGE, "start server at [" + addr + ":" + port + "]");
             try
             {
-                _serverEndPoint = new IPEndPoint(_addr, port);
-                _serverSocket = new Socket(_addr.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+                _serverEndPoint = new IPEndPoint(addr, port);
+                _serverSocket = new Socket(addr.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                 _serverSocket.Bind(_serverEndPoint);
                 // Up to 5 pending connections wait in the backlog.
                 _serverSocket.Listen(5);
@@ -82,15 +82,15 @@ namespace dorvaVik.Network
                 Socket clientSocket = _serverSocket.EndAccept(ar);
                 Manager.Instance.Log(LogLevel.LL_INFO, "accept new connection from " + clientSocket.RemoteEndPoint + " to " + clientSocket.LocalEndPoint);
                 // 创建新连接
-                Connection cc = new Connection(clientSocket);
+                Connection conn = new Connection(clientSocket);
                 if (Manager.Instance.OnNewConnection != null)
                 {
                     // A connection rejected by the callback is not started.
-                    if (Manager.Instance.OnNewConnection(cc)) { cc.Start(); }
+                    if (Manager.Instance.OnNewConnection(conn)) { conn.Start(); }
                 }
                 else
                 {
-                    cc.Start();
+                    conn.Start();
                 }
 
                 // 等待新客户端尝试连接
