@@ -52,45 +52,44 @@ namespace dorvaVik.Network
 
         public UInt32 rgen(UInt32 minN, UInt32 maxN)
         {
-            // The range is inclusive and needs maxN >= minN. For 0..9, worknum is 9 and tempvalue
+            // The range is inclusive and needs maxN >= minN. For 0..9, span is 9 and bucketSize
             // is 4294967295 / 10 = 429496729.
-            UInt32 worknum = maxN - minN;
+            UInt32 span = maxN - minN;
             // A range of one value, or the full 32-bit range, leaves nothing to scale: the divisor
             // below would wrap to 0.
-            if (worknum == 0)
+            if (span == 0)
             {
                 return minN;
             }
-            if (worknum == UInt32.MaxValue)
+            if (span == UInt32.MaxValue)
             {
                 return gen();
             }
-            UInt32 temp = UInt32.MaxValue; //value to normalize
-            UInt32 tempvalue = temp / (worknum + 1);
+            UInt32 bucketSize = UInt32.MaxValue / (span + 1);
             //modulo is not uniformly distributed
             // we need to make sure that the last couple of values higher
             // than the module value are never generated
-            if (temp % (worknum + 1) == worknum)
+            if (UInt32.MaxValue % (span + 1) == span)
             {
                 //we need to eliminate a single value (u32LargestInt)
-                tempvalue++; // use the module value instead
+                bucketSize++; // use the module value instead
             }
             UInt32 result;
             do
             {
                 //check bounds
                 result = gen() - minN;
-                // Each block of tempvalue draws maps to one result. Quotients above worknum come
+                // Each block of bucketSize draws maps to one result. Quotients above span come
                 // from the leftover tail and are drawn again.
-                result /= tempvalue;
-            } while (result > worknum);
+                result /= bucketSize;
+            } while (result > span);
             return result + minN;
         }
 
         public double fgen()
         {
             // Dividing by 2^32 - 1 lets both 0.0 and 1.0 come out.
-            return gen() / 4294967295.0;
+            return gen() / (double)UInt32.MaxValue;
         }
     }
 }

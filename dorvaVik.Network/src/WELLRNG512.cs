@@ -39,40 +39,39 @@ namespace dorvaVik.Network
         {
             // Same inclusive-range rejection sampling as LFSR113.rgen. maxN must not be below
             // minN.
-            UInt32 worknum = maxN - minN;
+            UInt32 span = maxN - minN;
             // A range of one value, or the full 32-bit range, leaves nothing to scale: the divisor
             // below would wrap to 0.
-            if (worknum == 0)
+            if (span == 0)
             {
                 return minN;
             }
-            if (worknum == UInt32.MaxValue)
+            if (span == UInt32.MaxValue)
             {
                 return gen();
             }
-            UInt32 temp = UInt32.MaxValue; //value to normalize
-            UInt32 tempvalue = temp / (worknum + 1);
+            UInt32 bucketSize = UInt32.MaxValue / (span + 1);
             //modulo is not uniformly distributed
             // we need to make sure that the last couple of values higher
             // than the module value are never generated
-            if (temp % (worknum + 1) == worknum)
+            if (UInt32.MaxValue % (span + 1) == span)
             {
                 //we need to eliminate a single value (u32LargestInt)
-                tempvalue++; // use the module value instead
+                bucketSize++; // use the module value instead
             }
             UInt32 result;
             do
             {
                 result = gen() - minN;
-                result /= tempvalue;
-            } while (result > worknum);
+                result /= bucketSize;
+            } while (result > span);
             return result + minN;
         }
 
         public double fgen()
         {
             // The result lies in [0, 1], with both ends possible.
-            return gen() / 4294967295.0;
+            return gen() / (double)UInt32.MaxValue;
         }
 
         private UInt32 index = 0;
