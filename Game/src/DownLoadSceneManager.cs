@@ -132,11 +132,11 @@ namespace Game {
 
         private void GetAssembly()
         {			
-			string PlatformFolderForAssetBundles = AssetFiles.GetPlatformFolderForAssetBundles(Application.platform);
+			string platformFolderForAssetBundles = AssetFiles.GetPlatformFolderForAssetBundles(Application.platform);
 			AssetBundle ab = null;
-			string csd_InStreamingAssetsPath = AssetFiles.root_dir + "/asset_bundle_compressed/AssetBundles/" + PlatformFolderForAssetBundles + "/";
+			string assetBundlePath = AssetFiles.root_dir + "/asset_bundle_compressed/AssetBundles/" + platformFolderForAssetBundles + "/";
 			
-			ab = AssetBundle.CreateFromFile(csd_InStreamingAssetsPath + "logic_script_dll.unity3d");
+			ab = AssetBundle.CreateFromFile(assetBundlePath + "logic_script_dll.unity3d");
 			if(ab != null)
             {
 				TextAsset compiled_dll = ab.LoadAsset("Alriza_logicScript") as TextAsset;
@@ -354,7 +354,7 @@ namespace Game {
             }
         }
 
-        private IEnumerator DownloadDictonaryFile() {
+        private IEnumerator DownloadDictionaryFile() {
 
             www_dic_file = new WWW(UrlDefine.UrlAssetBundleNameDic);
             yield return www_dic_file;
@@ -399,12 +399,12 @@ namespace Game {
 
         private IEnumerator DownLoadAssetBundleSync(List<string> list, bool compress) {
             if (list.Count > 0) {
-				string prefix = ".unity3d";
+				string extension = ".unity3d";
 
                 foreach (var asset_bundle_name in list) {
 					string notify = asset_bundle_name;
-					if (notify.Contains(prefix)) {
-						notify = notify.Replace(prefix, string.Empty);
+					if (notify.Contains(extension)) {
+						notify = notify.Replace(extension, string.Empty);
 					}
 
                     NotifyMore("下载 " + notify);
@@ -415,13 +415,13 @@ namespace Game {
                     }
                 }
 
-                yield return StartCoroutine(DownLoadAndroidManifestFile());
+                yield return StartCoroutine(DownLoadPlatformManifestFile());
             }
 
             System.GC.Collect();
         }
         
-        private IEnumerator DownLoadAndroidManifestFile() {
+        private IEnumerator DownLoadPlatformManifestFile() {
 			string manifestUrl = UrlDefine.AssetBundleFileBaseBaseUrl + AssetFiles.GetPlatformName() + "/" + AssetFiles.GetPlatformName();
             WWW www_manifest = new WWW (manifestUrl);
 
@@ -531,14 +531,14 @@ namespace Game {
                 
                 //拷贝资源文件
                 Notify("初始化 (不消耗流量)");
-                string prefix = ".unity3d";
+                string extension = ".unity3d";
                 for (int i = 0; i < fileNames.Length; ++i) {
                     string fileName = fileNames[i];
                     string src_file = AB_path_in_StreamingAssets + fileName;
 					
 					string notify = fileNames[i];
-					if (notify.Contains(prefix)) {
-						notify = notify.Replace(prefix, string.Empty);
+					if (notify.Contains(extension)) {
+						notify = notify.Replace(extension, string.Empty);
 					}
 					NotifyMore("初始化 " + notify + " (不消耗流量)");
 					
@@ -549,7 +549,7 @@ namespace Game {
 
                 }
                 
-                //拷贝android.manifest文件
+                //拷贝平台的 manifest 文件
                 string manifest_file = AB_path_in_StreamingAssets + AssetFiles.GetPlatformName();
                 Notify("初始化 " + AssetFiles.GetPlatformName() + " (不消耗流量)");
                 yield return StartCoroutine(CopyFileFromStreamingAssetsFolder(manifest_file, dest_path, AssetFiles.GetPlatformName(), true));
@@ -621,8 +621,7 @@ namespace Game {
                 Debug.LogError("GetAllAssetBundleNamesInVersionFile handle version file failed !" + ex);
             }
             
-            string[] abNamesList = allABNames.ToArray();
-            return abNamesList;
+            return allABNames.ToArray();
         }
 
 	    private void InitDataEyeAndSRDebugSDK() {
@@ -740,22 +739,22 @@ namespace Game {
                 return false;
             }
 
-            string currentlyVersion = UrlDefine.ApplicationVersion;   //比如当前的版本号为3个点的格式
+            string currentVersion = UrlDefine.ApplicationVersion;   //比如当前的版本号为3个点的格式
 
             int curVersionCode = 0;
-            if (currentlyVersion.Contains(".")) {   //比如版本号为 1.1.0 就变成 number = 1100
-                string [] versionCodeArray= currentlyVersion.Split('.');
+            if (currentVersion.Contains(".")) {   //比如版本号为 1.1.0 就变成 number = 1100
+                string [] versionCodeArray= currentVersion.Split('.');
 
                 if (3 == versionCodeArray.Length) {
                     curVersionCode += int.Parse(versionCodeArray[0]) * 1000;
                     curVersionCode += int.Parse(versionCodeArray[1]) * 100;
                     curVersionCode += int.Parse(versionCodeArray[2]) * 1;
                 } else {
-                    Debug.LogError("currentlyVersion 格式错误. " + currentlyVersion);
+                    Debug.LogError("currentVersion 格式错误. " + currentVersion);
                     return false;
                 }
             } else {
-                curVersionCode = int.Parse(currentlyVersion);
+                curVersionCode = int.Parse(currentVersion);
             }
 
             int serverVersionCode = 0;
@@ -812,9 +811,9 @@ namespace Game {
                     } else {
                         //检查本地cache中的资源文件
 
-                        string AB_Path = AssetFiles.root_dir + "/asset_bundle_compressed/AssetBundles/" + AssetFiles.GetPlatformName() + "/";
+                        string abFolderPath = AssetFiles.root_dir + "/asset_bundle_compressed/AssetBundles/" + AssetFiles.GetPlatformName() + "/";
 
-                        string[] ABAssetFiles = System.IO.Directory.GetFiles(AB_Path, "*.unity3d");
+                        string[] ABAssetFiles = System.IO.Directory.GetFiles(abFolderPath, "*.unity3d");
 
                         if (ABAssetFiles.Length < abSizes.Length) {
                             abIntegrity = false;
@@ -822,7 +821,7 @@ namespace Game {
                         } else {
 
                             for (int i = 0; i < abNames.Length; ++i) {
-                                string abPath = AB_Path + abNames[i];
+                                string abPath = abFolderPath + abNames[i];
 
                                 if (System.IO.File.Exists(abPath)) {
                                     System.IO.FileInfo fileInfo = new System.IO.FileInfo(abPath);
@@ -849,15 +848,15 @@ namespace Game {
 
         private void CleanUpAllAssetBundle() {
             string assetBundlePathInternal = AssetFiles.root_dir + "/asset_bundle_compressed/";
-            string dailyDeployWdyPath = AssetFiles.root_dir + "/alriza/";
+            string alrizaPath = AssetFiles.root_dir + "/alriza/";
             
             if (System.IO.Directory.Exists(assetBundlePathInternal)) {
                 System.IO.DirectoryInfo directoryInfo = new System.IO.DirectoryInfo(assetBundlePathInternal);
                 directoryInfo.Delete(true);
             }
             
-            if (System.IO.Directory.Exists(dailyDeployWdyPath)) {
-                System.IO.DirectoryInfo directoryInfo = new System.IO.DirectoryInfo(dailyDeployWdyPath);
+            if (System.IO.Directory.Exists(alrizaPath)) {
+                System.IO.DirectoryInfo directoryInfo = new System.IO.DirectoryInfo(alrizaPath);
                 directoryInfo.Delete(true);
             }
             
@@ -913,7 +912,7 @@ namespace Game {
                 }
 				
                 Notify("下载资源字典文件");
-                yield return StartCoroutine(DownloadDictonaryFile());
+                yield return StartCoroutine(DownloadDictionaryFile());
                 if (m_Error) {
                     Notify("下载失败，请检查网络连接");
                     Debug.LogWarning("error while get dictonary file");
@@ -1067,7 +1066,7 @@ namespace Game {
 
         private IEnumerator DownloadAndSaveABDictionaryFile() {
             Notify("下载资源字典文件");
-            yield return StartCoroutine(DownloadDictonaryFile());
+            yield return StartCoroutine(DownloadDictionaryFile());
             if (m_Error) {
                 Notify("下载失败，请检查网络连接");
                 Debug.LogWarning("error while get dictonary file");
@@ -1182,10 +1181,10 @@ namespace Game {
                         continue;
                     }
                     
-                    string[] abSize_abHash = kv.Value.Split(',');
+                    string[] abHash_abSize = kv.Value.Split(',');
                     
-                    if (2 == abSize_abHash.Length) {
-                        allSizeInfo.Add(int.Parse(abSize_abHash[1].Trim()));
+                    if (2 == abHash_abSize.Length) {
+                        allSizeInfo.Add(int.Parse(abHash_abSize[1].Trim()));
                     } else {
                         Debug.LogError("Error AB Info : " + kv.Value);
                     }
@@ -1233,7 +1232,7 @@ namespace Game {
         }
 
         private IEnumerator CheckABVersionFileVersion() {
-            Dictionary<string, string> demoAlrizaFolderVersion = AssetFiles.GetLocalVersionDictionary();
+            Dictionary<string, string> alrizaFolderVersion = AssetFiles.GetLocalVersionDictionary();
 
             string streamingAssetsFolderVersionFilePath = AssetFiles.AB_path_in_StreamingAssets + "asset_bundle_version.txt";
             
@@ -1267,30 +1266,30 @@ namespace Game {
                 yield break;
             }
             
-            string demoAlrizaFolderABVersion = demoAlrizaFolderVersion["version"];
+            string alrizaFolderABVersion = alrizaFolderVersion["version"];
             string streamingAssetsFolderABVersion = streamingAssetsFolderVersion["version"];
             
-            int demoAlrizaFolderABVersionCode = int.Parse(demoAlrizaFolderABVersion.Trim());
+            int alrizaFolderABVersionCode = int.Parse(alrizaFolderABVersion.Trim());
             int streamingAssetsFolderABVersionCode = int.Parse(streamingAssetsFolderABVersion.Trim());
             
-            if (streamingAssetsFolderABVersionCode > demoAlrizaFolderABVersionCode) {
+            if (streamingAssetsFolderABVersionCode > alrizaFolderABVersionCode) {
                 m_NeedCopyABFromStreamingAssets = true;
                 
-                Debug.Log("demoAlrizaFolderABVersionCode " + demoAlrizaFolderABVersionCode);
+                Debug.Log("alrizaFolderABVersionCode " + alrizaFolderABVersionCode);
                 Debug.Log("streamingAssetsFolderABVersionCode " + streamingAssetsFolderABVersionCode);
                 Debug.Log("需要重新拷贝所有的资源 1");
                 
-            } else if (streamingAssetsFolderABVersionCode == demoAlrizaFolderABVersionCode) {
+            } else if (streamingAssetsFolderABVersionCode == alrizaFolderABVersionCode) {
                 
-                DateTime demoAlrizaFolderVersionTime = DateTime.Parse(demoAlrizaFolderVersion["time"]);
+                DateTime alrizaFolderVersionTime = DateTime.Parse(alrizaFolderVersion["time"]);
                 DateTime streamingAssetsFolderVersionTime = DateTime.Parse(streamingAssetsFolderVersion["time"]);
                 
-                int compareResult = DateTime.Compare(demoAlrizaFolderVersionTime, streamingAssetsFolderVersionTime);
+                int compareResult = DateTime.Compare(alrizaFolderVersionTime, streamingAssetsFolderVersionTime);
                 
                 if (compareResult < 0) {
                     m_NeedCopyABFromStreamingAssets = true;
                     
-                    Debug.Log("demoAlrizaFolderVersionTime " + demoAlrizaFolderVersionTime);
+                    Debug.Log("alrizaFolderVersionTime " + alrizaFolderVersionTime);
                     Debug.Log("streamingAssetsFolderVersionTime " + streamingAssetsFolderVersionTime);
                     Debug.Log("需要重新拷贝所有的资源 2");
                 }
@@ -1355,7 +1354,7 @@ namespace Game {
 
         private IEnumerator LoadPHPConfig() {
             string configFilePath = UrlDefine.StreamingAssetsPath + "/php.cfg";
-            Dictionary<string, string> ConfigDictionary = new Dictionary<string, string>();
+            Dictionary<string, string> configDictionary = new Dictionary<string, string>();
             WWW www = new WWW(configFilePath);
             yield return www;
             try
@@ -1371,12 +1370,12 @@ namespace Game {
                         for(int i = 0; i < lines.Length; ++i) {
                             
                             if(false == string.IsNullOrEmpty(lines[i])) {
-                                string[] option_equatation = lines[i].Split(new string[]{"="}, StringSplitOptions.RemoveEmptyEntries);
+                                string[] key_value = lines[i].Split(new string[]{"="}, StringSplitOptions.RemoveEmptyEntries);
                                 
-                                if(2 != option_equatation.Length) {
-                                    Debug.LogError("error in dict content " + option_equatation);
+                                if(2 != key_value.Length) {
+                                    Debug.LogError("error in dict content " + key_value);
                                 } else {
-                                    ConfigDictionary.Add(option_equatation[0].Trim(), option_equatation[1].Trim());
+                                    configDictionary.Add(key_value[0].Trim(), key_value[1].Trim());
                                 }
                             }
                         }
@@ -1385,14 +1384,14 @@ namespace Game {
                     //config from local file
                     UrlDefine.ApplicationVersion = Application.version;
 
-                    UrlDefine.AllUrlInfoPHPUrl = ConfigDictionary["AllUrlInfoPHPUrl"];
+                    UrlDefine.AllUrlInfoPHPUrl = configDictionary["AllUrlInfoPHPUrl"];
 
-                    UrlDefine.ClientID = ConfigDictionary["ClientID"];
+                    UrlDefine.ClientID = configDictionary["ClientID"];
 
-                    UrlDefine.IsGameInFormalChannel = bool.Parse(ConfigDictionary["FormalChannel"]);
-                    UrlDefine.m_NameInt = ConfigDictionary.ContainsKey("ProductName") ? Convert.ToInt32(ConfigDictionary["ProductName"]) : 1;
+                    UrlDefine.IsGameInFormalChannel = bool.Parse(configDictionary["FormalChannel"]);
+                    UrlDefine.m_NameInt = configDictionary.ContainsKey("ProductName") ? Convert.ToInt32(configDictionary["ProductName"]) : 1;
 
-                    UrlDefine.EnableSRDebuger = ConfigDictionary.ContainsKey("EnableSRDebuger") ? bool.Parse(ConfigDictionary["EnableSRDebuger"]) : false;
+                    UrlDefine.EnableSRDebuger = configDictionary.ContainsKey("EnableSRDebuger") ? bool.Parse(configDictionary["EnableSRDebuger"]) : false;
                 }
             } catch (System.Exception e) {
                 Debug.LogError("LoadPHPConfig Exception 1 : " + e);
