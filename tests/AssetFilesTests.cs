@@ -44,9 +44,9 @@ namespace Tests
                 "AssetBundleVersionUrl=http://h/v.txt?a=b\nUrlAssetBundleNameDic=http://h/d.txt\nScriptInGameObjectInfoFileUrl=http://h/1.txt\n" +
                 "ScriptVariableInfoFileUrl=http://h/2.txt\nButtonInGameObjectInfoFileUrl=http://h/3.txt\nGamePackageUrl=http://h/g.apk\n" +
                 "VersionCode=1001\nServerMaintains=1\n";
-            Assert.Throws<KeyNotFoundException>(() => UrlDefine.PraseAllNeededUrlByString(config));
-            Assert.Throws<KeyNotFoundException>(() => UrlDefine.PraseAllNeededUrlByString(""));
-            UrlDefine.PraseAllNeededUrlByString(config + "EnableSRDebugerByUrlPHP=true\n");
+            Assert.Throws<KeyNotFoundException>(() => UrlDefine.ParseAllNeededUrlByString(config));
+            Assert.Throws<KeyNotFoundException>(() => UrlDefine.ParseAllNeededUrlByString(""));
+            UrlDefine.ParseAllNeededUrlByString(config + "EnableSRDebugerByUrlPHP=true\n");
             Assert.Equal("http://h/v.txt?a=b", UrlDefine.AssetBundleVersionUrl);
             Assert.Equal(1, UrlDefine.ServerMaintains);
             Assert.True(UrlDefine.EnableSRDebugerByUrlPHP);

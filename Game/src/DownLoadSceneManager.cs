@@ -688,7 +688,7 @@ namespace Game {
 
                 //解析的返回值为www.text
                 try {
-                    UrlDefine.PraseAllNeededUrlByString (www.text);
+                    UrlDefine.ParseAllNeededUrlByString (www.text);
                 } catch (System.Exception e) {
                     Debug.LogError ("渠道配置错误 " + m_GameChannelID + " " + e + "\n" + e.StackTrace);
                     string notify = "渠道 " + m_GameChannelID + " 没有配置，请检查配置";
@@ -723,7 +723,7 @@ namespace Game {
 
                 //解析的返回值为www.text
                 try {
-                    UrlDefine.PraseAllNeededUrlByString (www.text);
+                    UrlDefine.ParseAllNeededUrlByString (www.text);
                 } catch (System.Exception e) {
                     Debug.LogError ("解析 渠道配置 失败 " + e + "\n" + e.StackTrace);
                     m_Error = true;

@@ -42,7 +42,7 @@ namespace Game {
         }
 
         //每行 Name=value；缺少任何一项都会抛出异常（渠道没有配置）
-        public static void PraseAllNeededUrlByString(string content) {
+        public static void ParseAllNeededUrlByString(string content) {
             Dictionary<string, string> urls = AssetFiles.GetVersionDictionary(content) ?? new Dictionary<string, string>();
 
             UrlSystemNotice = urls["UrlSystemNotice"];
